@@ -33,7 +33,7 @@ namespace CertInstaller
     }
     class Operations
     {
-        private string certUrl = "http://netfree.link/netfree-ca.crt";
+        private string certUrl = Properties.Settings.Default.CertUrl;
         private readonly X509Store store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
         public IEnumerable<Certificate> Certificates => GetCert();
         private Action<string> log;
@@ -147,7 +147,7 @@ namespace CertInstaller
 
                     var browsers = new[] { "chrome" };
                     var procs = System.Diagnostics.Process.GetProcesses().Where(x => browsers.Contains(x.ProcessName)).ToArray();
-                    var startInfo = procs.Select(x => new ProcessStartInfo(x.StartInfo.FileName, x.StartInfo.Arguments));
+                    var startInfo = procs.Select(x => x.MainModule.FileName).Distinct().Select(x => new ProcessStartInfo(x)).ToArray();
                     foreach (var proc in procs)
                     {
                         if (!proc.HasExited)

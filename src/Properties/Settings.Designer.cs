@@ -12,5 +12,17 @@ namespace CertInstaller.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://netfree.link/netfree-ca.crt")]
+        public string CertUrl {
+            get {
+                return ((string)(this["CertUrl"]));
+            }
+            set {
+                this["CertUrl"] = value;
+            }
+        }
     }
 }
