@@ -42,7 +42,6 @@ namespace CertInstaller.Tests
                 var response = context.Response;
                 if (context.Request.Url.AbsolutePath == "/ca.crt")
                 {
-                    response.ContentType = "application/x-x509-ca-cert";
                     response.OutputStream.Write(cert, 0, cert.Length);
                 }
                 else
