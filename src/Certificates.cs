@@ -46,7 +46,7 @@ namespace CertInstaller
 
         public void DownloadAndInstall()
         {
-            Action a = () =>
+            new Thread(() =>
             {
                 try
                 {
@@ -58,12 +58,7 @@ namespace CertInstaller
                     finish(false);
                     return;
                 }
-            };
-            var t = new Thread(() =>
-            {
-                a();
-            });
-            t.Start();
+            }).Start();
         }
 
         private void DownloadAndInstallimp()
@@ -146,7 +141,7 @@ namespace CertInstaller
                 {
 
                     var browsers = new[] { "chrome" };
-                    var procs = System.Diagnostics.Process.GetProcesses().Where(x => browsers.Contains(x.ProcessName)).ToArray();
+                    var procs = Process.GetProcesses().Where(x => browsers.Contains(x.ProcessName)).ToArray();
                     var startInfo = procs.Select(x => x.MainModule.FileName).Distinct().Select(x => new ProcessStartInfo(x)).ToArray();
                     foreach (var proc in procs)
                     {
@@ -157,7 +152,7 @@ namespace CertInstaller
                         }
                     }
                     Thread.Sleep(1500);
-                    procs = System.Diagnostics.Process.GetProcesses().Where(x => browsers.Contains(x.ProcessName)).ToArray();
+                    procs = Process.GetProcesses().Where(x => browsers.Contains(x.ProcessName)).ToArray();
                     foreach (var proc in procs)
                     {
                         if (!proc.HasExited)
