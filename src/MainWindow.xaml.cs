@@ -37,7 +37,7 @@ namespace CertInstaller
                   {
                       prgStatus.Visibility = Visibility.Hidden;
                       showCertAfterTry.Visibility = Visibility.Visible;
-                      brnClose.Visibility = Visibility.Visible;
+                      btnClose.Visibility = Visibility.Visible;
 
                       if (HasInstalled)
                       {
@@ -90,7 +90,7 @@ namespace CertInstaller
             Close();
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void RestartBrowsers_OnClick(object sender, RoutedEventArgs e)
         {
             model.CloseAllBrowsers();
         }
