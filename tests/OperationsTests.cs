@@ -86,7 +86,7 @@ namespace CertInstaller.Tests
         [Fact]
         public void Certificate_WithoutQuotedCommonName_IsNamedNoName()
         {
-            var machineCa = Directory.GetFiles("/usr/share/ca-certificates/mozilla", "*.crt").First();
+            var machineCa = "/usr/share/ca-certificates/mozilla/ISRG_Root_X1.crt";
             Assert.Equal("ללא שם", new Certificate(new X509Certificate2(machineCa)).Name);
         }
     }
